@@ -167,7 +167,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (Uri.TryCreate(entry, UriKind.Absolute, out _))
+        if (Uri.TryCreate(entry, UriKind.Absolute, out var uri) && !uri.IsFile)
         {
             Items.Add(new ConversionItem(entry, InputType.Url, isUrl: true));
             StatusText = "URL added to queue";
@@ -205,7 +205,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (Uri.TryCreate(entry, UriKind.Absolute, out _))
+        if (Uri.TryCreate(entry, UriKind.Absolute, out var uri) && !uri.IsFile)
         {
             var item = new ConversionItem(entry, InputType.Url, isUrl: true);
             _ = Application.Current.Dispatcher.InvokeAsync(async () =>

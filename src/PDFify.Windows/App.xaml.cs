@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PDFify.Windows;
+
+public sealed partial class App : Application
+{
+}
