@@ -60,15 +60,30 @@ public sealed class ConversionService
 
         void Handler(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
         {
+            if (e.WebErrorStatus == Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus.OperationCanceled)
+            {
+                // An earlier navigation, such as the selected item's preview, that this one replaced.
+                return;
+            }
+
             _webView.NavigationCompleted -= Handler;
-            tcs.TrySetResult(true);
+            if (e.IsSuccess)
+            {
+                tcs.TrySetResult(true);
+                return;
+            }
+
+            tcs.TrySetException(new InvalidOperationException($"Page failed to load: {e.WebErrorStatus}"));
         }
 
         _webView.NavigationCompleted += Handler;
         if (await Task.WhenAny(tcs.Task, Task.Delay(10000)) != tcs.Task)
         {
             _webView.NavigationCompleted -= Handler;
+            throw new TimeoutException("Page did not finish loading within 10 seconds.");
         }
+
+        await tcs.Task;
     }
 
     private async Task PrintToPdfAsync(string outputPath, PageSizeOption pageSize,

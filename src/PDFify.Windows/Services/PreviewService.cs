@@ -9,6 +9,9 @@ namespace PDFify.Windows.Services;
 
 public sealed class PreviewService
 {
+    // Pages made by NavigateToString may not load file:// URLs; local images are served under this host instead.
+    private const string LocalFilesHost = "pdfify-local.example";
+
     private readonly MarkdownPipeline _markdownPipeline;
     private WebView2? _webView;
 
@@ -72,12 +75,14 @@ public sealed class PreviewService
 
         if (item.InputType == InputType.Url)
         {
-            _webView.Source = new Uri(item.FilePath);
+            _webView.CoreWebView2.Navigate(new Uri(item.FilePath).AbsoluteUri);
             return;
         }
 
         if (item.InputType == InputType.Image)
         {
+            _webView.CoreWebView2.SetVirtualHostNameToFolderMapping(LocalFilesHost, Path.GetDirectoryName(item.FilePath)!,
+                Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.DenyCors);
             var html = BuildImageHtml(item.FilePath);
             _webView.NavigateToString(html);
             return;
@@ -85,7 +90,7 @@ public sealed class PreviewService
 
         if (item.InputType == InputType.Html)
         {
-            _webView.Source = new Uri(item.FilePath);
+            _webView.CoreWebView2.Navigate(new Uri(item.FilePath).AbsoluteUri);
             return;
         }
 
@@ -111,7 +116,7 @@ public sealed class PreviewService
 
     private static string BuildImageHtml(string filePath)
     {
-        var imageUri = new Uri(filePath);
+        var imageUri = new Uri($"https://{LocalFilesHost}/{Uri.EscapeDataString(Path.GetFileName(filePath))}");
         var body = $"<div class='image-wrap'><img src='{imageUri.AbsoluteUri}' alt='Image preview' /></div>";
         return BuildHtmlShell(body);
     }

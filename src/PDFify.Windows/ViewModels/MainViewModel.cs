@@ -329,7 +329,8 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var completed = 0;
-            foreach (var item in Items)
+            var items = Items.ToList();
+            foreach (var item in items)
             {
                 if (token.IsCancellationRequested)
                 {
@@ -340,7 +341,7 @@ public partial class MainViewModel : ObservableObject
 
                 await ConvertItemAsync(item, token);
                 completed++;
-                OverallProgress = (int)((double)completed / Items.Count * 100);
+                OverallProgress = (int)((double)completed / items.Count * 100);
             }
 
             if (!token.IsCancellationRequested)
