@@ -31,7 +31,7 @@ public sealed class PreviewService
             var userDataFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PDFify", "WebView2");
 
-            _webView.CreationProperties = new Microsoft.Web.WebView2.Wpf.CoreWebView2CreationProperties
+            _webView.CreationProperties = new CoreWebView2CreationProperties
             {
                 BrowserExecutableFolder = runtimePath,
                 UserDataFolder = userDataFolder
